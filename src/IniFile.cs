@@ -14,7 +14,7 @@ namespace EsUpgrade {
 
         internal T Read<T>(string key, T defaultValue) {
             var lines = ReadLines();
-            var i = FindKey(lines, key);
+            var i = FindKey(lines, FindSection(lines), key);
 
             if (i < 0) {
                 return defaultValue;
@@ -24,8 +24,8 @@ namespace EsUpgrade {
         internal void Write<T>(string key, T value) {
             var lines = ReadLines();
             var line = key + "=" + Convert.ToString(value, CultureInfo.InvariantCulture);
-            var i = FindKey(lines, key);
             var start = FindSection(lines);
+            var i = FindKey(lines, start, key);
 
             if (i >= 0) {
                 lines[i] = line;
@@ -59,9 +59,7 @@ namespace EsUpgrade {
             var end = lines.FindIndex(start + 1, l => l.TrimStart().StartsWith("["));
             return end < 0 ? lines.Count : end;
         }
-        private int FindKey(List<string> lines, string key) {
-            var start = FindSection(lines);
-
+        private int FindKey(List<string> lines, int start, string key) {
             if (start < 0) {
                 return -1;
             }

@@ -18,7 +18,7 @@ namespace EsUpgrade.Stubs {
         internal byte ModelNo;
         internal byte ModelSize;
         internal byte PcbNo;
-        internal uint[] ScaleNo = new uint[3];
+        internal uint[] ScaleNo;
         // Every command received, its checksum byte dropped.
         internal List<byte[]> Received = new List<byte[]>();
         internal UdpClient udpSocket;
