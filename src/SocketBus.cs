@@ -481,12 +481,12 @@ namespace EsUpgrade {
 
             Array.Copy(buf, 0, ret, 0, buf.Length);
             for (int j = 0; j < buf.Length; j++) {
-                InputByte = buf[j];
+                InputByte ^= buf[j];
                 for (int i = 0; i < 8; i++) {
                     byte Flag = (byte)(InputByte & 0x01);
                     InputByte >>= 1;
                     if (Flag != 0)
-                        InputByte = 0x15;
+                        InputByte ^= 0x15;
                 }
             }
             ret[buf.Length] = InputByte;

@@ -163,12 +163,15 @@ namespace EsUpgrade.Tests {
         }
 
         [Fact]
-        public void Crc4CalcAppendsOneByteAndLeavesTheInput() {
+        public void Crc4CalcAppendsTheChecksumAndLeavesTheInput() {
             var input = new byte[] { 1, 2, 3 };
             var output = UdpSocketBus.Instance.CRC4_calc(input);
             Assert.Equal(new byte[] { 1, 2, 3 }, input);
             Assert.Equal(input, output.Take(3));
             Assert.Equal(4, output.Length);
+            Assert.Equal(0x06, output[3]);
+            // A frame with its checksum appended checks to zero.
+            Assert.Equal(0, UdpSocketBus.Instance.CRC4_calc(output)[4]);
         }
     }
 }
