@@ -333,12 +333,12 @@ namespace EsUpgrade {
         internal void FindDeviceRun() {
             var buf = new byte[26];
             var IP = new byte[4];
-            var port = new byte[4];
+            var pcIP = new byte[4];
             string[] strIP;
 
             // The SEIP packet goes to the limited broadcast address on the controller's port, so
             // it does not depend on the controller's current address.
-            IPEndPoint android_point = new IPEndPoint(IPAddress.Parse("255.255.255.255"), RemotePoint.Port);
+            IPEndPoint broadcast_point = new IPEndPoint(IPAddress.Parse("255.255.255.255"), RemotePoint.Port);
 
             /* 二进制解释
              * SEIP + 控制器IP + 控制器Port + PC机IP + PC机Port
@@ -353,12 +353,11 @@ namespace EsUpgrade {
             }
             strIP = LocalPoint.Address.ToString().Split('.');
             if (strIP.Length == 4) {
-                // The PC address bytes are held in the array named port and fill bytes 10-13; an
-                // unparsable part stays 0.
-                byte.TryParse(strIP[0], out port[0]);
-                byte.TryParse(strIP[1], out port[1]);
-                byte.TryParse(strIP[2], out port[2]);
-                byte.TryParse(strIP[3], out port[3]);
+                // The PC address fills bytes 10-13; an unparsable part stays 0.
+                byte.TryParse(strIP[0], out pcIP[0]);
+                byte.TryParse(strIP[1], out pcIP[1]);
+                byte.TryParse(strIP[2], out pcIP[2]);
+                byte.TryParse(strIP[3], out pcIP[3]);
             }
             buf[0] = (byte)'S'; buf[1] = (byte)'E';
             buf[2] = (byte)'I'; buf[3] = (byte)'P';
@@ -368,8 +367,8 @@ namespace EsUpgrade {
             buf[8] = (byte)RemotePoint.Port;   // 采用小头模式发送数据
             buf[9] = (byte)(RemotePoint.Port >> 8);
 
-            buf[10] = port[0]; buf[11] = port[1];
-            buf[12] = port[2]; buf[13] = port[3];
+            buf[10] = pcIP[0]; buf[11] = pcIP[1];
+            buf[12] = pcIP[2]; buf[13] = pcIP[3];
             buf[14] = (byte)LocalPoint.Port;
             buf[15] = (byte)(LocalPoint.Port >> 8);
 
@@ -381,7 +380,7 @@ namespace EsUpgrade {
             // 广播
             try {
                 buf = CRC4_calc(buf);
-                udpSocket.Send(buf, buf.Length, android_point);
+                udpSocket.Send(buf, buf.Length, broadcast_point);
             }
             catch {
             }
