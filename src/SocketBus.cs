@@ -398,14 +398,14 @@ namespace EsUpgrade {
         }
         internal void FindDoneThread() {
             int timeCount;
-            int waiteTime = 10;
+            int pollInterval = 10;
             // With waite_time 30 this is 30010 ms, polled in 10 ms steps, so about 3000 checks.
             // Once the controller is ready, a further 300 ms passes before FindDone.
-            double time = waite_time * 1000 + waiteTime;
+            double time = waite_time * 1000 + pollInterval;
 
             if (udpSocket != null) {
-                for (timeCount = (int)time; timeCount >= 0; timeCount -= waiteTime) {
-                    Thread.Sleep(waiteTime);
+                for (timeCount = (int)time; timeCount >= 0; timeCount -= pollInterval) {
+                    Thread.Sleep(pollInterval);
                     if (!IsRun) {
                         break;
                     }
