@@ -133,20 +133,20 @@ namespace EsUpgrade {
         }
         private void GetNo(int axis) {
             byte[] cmd = new byte[4];
-            // axis must be 0-3, as str has four entries; ScaleNo[4] is never filled here.
-            char[] str = new char[] { 'X', 'Y', 'Z', 'I' };
+            // axis must be 0-3, as axisNames has four entries; ScaleNo[4] is never filled here.
+            char[] axisNames = new char[] { 'X', 'Y', 'Z', 'I' };
 
             ScaleNo[axis] = 0;
 
             cmd[0] = (byte)'G'; cmd[1] = 200;
-            cmd[2] = (byte)str[axis];
+            cmd[2] = (byte)axisNames[axis];
             cmd[3] = (byte)'n';
             SendCmd(cmd);
             var done = false;
             for (int k = 0; !done && k < 10; k++) {
                 Thread.Sleep(5);
                 if (DataBuf[0] == (byte)'G' && DataBuf[1] == 200
-                    && DataBuf[2] == (byte)str[axis] && DataBuf[3] == (byte)'n') {
+                    && DataBuf[2] == (byte)axisNames[axis] && DataBuf[3] == (byte)'n') {
                     done = true;
                     ScaleNo[axis] = BitConverter.ToUInt32(DataBuf, 4);
                 }
