@@ -153,22 +153,19 @@ namespace EsUpgrade {
             }
         }
         private void ReadParameters() {
-            byte[] cmd = null;
             var done = false;
 
             // Up to 3 requests, each polled 200 x 50 ms = 10 s, so about 30 s in the worst case.
             for (int i = 0; !done && i < 3; i++) {
                 // 读取参数
-                cmd = new byte[] { (byte)'p', (byte)'a', (byte)'r', (byte)'a' };
+                var cmd = new byte[] { (byte)'p', (byte)'a', (byte)'r', (byte)'a' };
                 SendCmd(cmd);
 
                 done = false;
-                // cmd aliases DataBuf, so the checks see what OnRecv writes.
-                cmd = DataBuf;
                 for (int j = 0; !done && j < 200; j++) {
                     Thread.Sleep(50);
-                    if (cmd[0] == (byte)'p' && cmd[1] == (byte)'a'
-                        && cmd[2] == (byte)'r' && cmd[3] == (byte)'a') {
+                    if (DataBuf[0] == (byte)'p' && DataBuf[1] == (byte)'a'
+                        && DataBuf[2] == (byte)'r' && DataBuf[3] == (byte)'a') {
                         done = true;
                     }
                 }
@@ -177,9 +174,8 @@ namespace EsUpgrade {
                 return;
             }
             // 开始解析参数
-            cmd = DataBuf;
             // Only payload byte 5 is used. With no reply, WorktableModel keeps its previous value.
-            WorktableModel = cmd[5];
+            WorktableModel = DataBuf[5];
         }
         private void Load() {
             var socketBus = Instance;
