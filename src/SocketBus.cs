@@ -178,9 +178,8 @@ namespace EsUpgrade {
             WorktableModel = DataBuf[5];
         }
         private void Load() {
-            var socketBus = Instance;
             var iniFile = new IniFile();
-            iniFile.FileName = socketBus.FileName;
+            iniFile.FileName = FileName;
             iniFile.Section = "Setting";
             SocketBusIP = iniFile.Read<string>("SocketBusIP", "192.168.0.55");
             SocketBusPort = iniFile.Read<int>("SocketBusPort", 60000);
