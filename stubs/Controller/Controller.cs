@@ -24,16 +24,16 @@ namespace EsUpgrade.Stubs {
         internal UdpClient udpSocket;
 
         static void Main(string[] args) {
-            var a = args.Concat(new[] { "60000", "E", "12.3", "1", "1001", "2", "3", "4", "1000", "2000", "3000" }
+            var values = args.Concat(new[] { "60000", "E", "12.3", "1", "1001", "2", "3", "4", "1000", "2000", "3000" }
                 .Skip(args.Length)).ToArray();
             var controller = new Controller() {
-                Type = a[1][0], Version = double.Parse(a[2], CultureInfo.InvariantCulture),
-                WorktableModel = byte.Parse(a[3]), MachineNo = uint.Parse(a[4]),
-                ModelNo = byte.Parse(a[5]), ModelSize = byte.Parse(a[6]), PcbNo = byte.Parse(a[7]),
-                ScaleNo = new[] { uint.Parse(a[8]), uint.Parse(a[9]), uint.Parse(a[10]) }
+                Type = values[1][0], Version = double.Parse(values[2], CultureInfo.InvariantCulture),
+                WorktableModel = byte.Parse(values[3]), MachineNo = uint.Parse(values[4]),
+                ModelNo = byte.Parse(values[5]), ModelSize = byte.Parse(values[6]), PcbNo = byte.Parse(values[7]),
+                ScaleNo = new[] { uint.Parse(values[8]), uint.Parse(values[9]), uint.Parse(values[10]) }
             };
 
-            controller.Open(int.Parse(a[0]));
+            controller.Open(int.Parse(values[0]));
             controller.Serve();
         }
         internal void Open(int port) {
